@@ -10,7 +10,7 @@ namespace KSP.UI.Screens
     public class ApplicationLauncher
     {
         [System.Flags]
-        public enum AppScenes { NEVER = 0, FLIGHT = 1 }
+        public enum AppScenes { FLIGHT = 1 }
 
         public static bool Ready;
         public static ApplicationLauncher Instance;

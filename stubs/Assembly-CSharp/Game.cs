@@ -23,7 +23,7 @@ public class KSPAddon : Attribute
 
 public class Vessel
 {
-    public enum Situations { LANDED, SPLASHED, PRELAUNCH, FLYING, SUB_ORBITAL, ORBITING, ESCAPING, DOCKED }
+    public enum Situations { PRELAUNCH, FLYING }
 
     public Guid id = Guid.NewGuid();
     public Part rootPart;

@@ -93,7 +93,7 @@ namespace UnityEngine
     {
     }
 
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { Force }
 
     /// <summary>
     /// Holds the state a host sets. The Add calls sum the force and the torque about the centre of
