@@ -36,9 +36,10 @@ namespace CalteNix.KDS.Example
             Tank.Resources.Add(Resource("LiquidFuel", 180.0 * fill, 180.0));
             Tank.Resources.Add(Resource("Oxidizer", 220.0 * fill, 220.0));
 
+            var parts = new List<Part> { Pod, Tank, Engine };
             Vector3d com = Vector3d.zero;
             double mass = 0;
-            foreach (Part p in new[] { Pod, Tank, Engine })
+            foreach (Part p in parts)
             {
                 com += VecUtil.D(p.rb.worldCenterOfMass) * p.rb.mass;
                 mass += p.rb.mass;
@@ -57,7 +58,7 @@ namespace CalteNix.KDS.Example
             // it feels, 1 g along the local vertical.
             Vessel = new Vessel
             {
-                rootPart = Pod, parts = new List<Part> { Pod, Tank, Engine }, mainBody = Body,
+                rootPart = Pod, parts = parts, mainBody = Body,
                 loaded = true, CoMD = com, altitude = altitude, heightFromTerrain = altitude,
                 atmDensity = altitude < AtmosphereDepth ? 1.225 * Math.Exp(-altitude / 5600.0) : 0.0,
                 acceleration = new Vector3d(GravParameter / (r * r), 0, 0)
