@@ -89,7 +89,7 @@ namespace CalteNix.KDS
             // ---- body acceleration & angular acceleration -----------------
             double inv = 1.0 / dt;
             Vector3d aObs = (vel - prevVel) * inv;
-            Vector3d r = com - (Vector3d)body.position;
+            Vector3d r = com - body.position;
             double rMag = System.Math.Max(r.magnitude, 1.0);
             // Orbital velocity also changes under gravity, so removing the gravity term leaves
             // only what an onboard accelerometer would feel (thrust, drag, contact). Clamping the
@@ -108,7 +108,7 @@ namespace CalteNix.KDS
             // Let the filters see a few real physics steps before engaging.
             if (warmup > 0) { warmup--; return; }
 
-            Vector3d vesAcc = (Vector3d)v.acceleration;
+            Vector3d vesAcc = v.acceleration;
             VesselAccel = vesAcc.magnitude;
             SensedAccel = aFilt.magnitude;
 
@@ -176,7 +176,7 @@ namespace CalteNix.KDS
                 Vector3 effL = p.transform.InverseTransformDirection(VecUtil.F(eff));
 
                 // The 0.1 floor keeps ωn above zero in free fall.
-                double tankG = System.Math.Max((double)System.Math.Abs(effL.y), 0.1);
+                double tankG = System.Math.Max(System.Math.Abs(effL.y), 0.1);
 
                 double wn = System.Math.Sqrt(1.841d * tankG / diameter);
                 if (wn > omegaCeil) wn = omegaCeil;
@@ -317,7 +317,7 @@ namespace CalteNix.KDS
             float t = (float)(simTime % 5000.0);
 
             Vector3d com = v.CoMD;
-            Vector3d r = (com - (Vector3d)body.position).normalized;
+            Vector3d r = (com - body.position).normalized;
             Vector3d up = VecUtil.D(body.transform.up);
             // The body's up axis projected onto the plane normal to r; near a pole that projection
             // vanishes, so fixed axes are tried instead.
@@ -367,7 +367,7 @@ namespace CalteNix.KDS
             // ---- per-part application --------------------------------
             Vector3d vesselVel = v.srf_velocity;
             double rho = v.atmDensity;
-            UnityEngine.Vector3 comF = VecUtil.F(com);
+            Vector3 comF = VecUtil.F(com);
             Vector3d net = VecUtil.Zero();
 
             List<Part> parts = v.parts;
