@@ -131,20 +131,20 @@ namespace CalteNix.KDS
                 if (prb == null || prb.isKinematic)
                     continue;
 
-                double lf = 0, cap = 0, liquidMass = 0;
+                double amount = 0, capacity = 0, liquidMass = 0;
                 foreach (PartResource res in p.Resources)
                 {
                     string n = res.resourceName;
                     if (n == LF || n == OX)
                     {
-                        lf += res.amount;
-                        cap += res.maxAmount;
+                        amount += res.amount;
+                        capacity += res.maxAmount;
                         liquidMass += res.amount * res.info.density;
                     }
                 }
                 // Guards the division below against tanks with no capacity.
-                if (cap < 0.001) continue;
-                double fill = lf / cap;
+                if (capacity < 0.001) continue;
+                double fill = amount / capacity;
                 if (fill <= 0.03 || fill >= 0.97) continue;      // dry/full
 
                 if (!PartGeometry.TryGetBounds(p, out Bounds hull))
@@ -160,7 +160,7 @@ namespace CalteNix.KDS
                 t.lastFrame = frame;
 
                 // ---- physical constants --------------------------------
-                double diameter = System.Math.Max(0.15,
+                double radius = System.Math.Max(0.15,
                     0.5 * System.Math.Min(hull.size.x, System.Math.Min(hull.size.y, hull.size.z)));
                 // The weight 4·f·(1-f) is 1 at half full and 0.36 at 10% or 90%, so mEff ranges up
                 // to 0.6 of the liquid mass.
@@ -178,7 +178,7 @@ namespace CalteNix.KDS
                 // The 0.1 floor keeps ωn above zero in free fall.
                 double tankG = System.Math.Max(System.Math.Abs(effL.y), 0.1);
 
-                double wn = System.Math.Sqrt(1.841d * tankG / diameter);
+                double wn = System.Math.Sqrt(1.841d * tankG / radius);
                 if (wn > omegaCeil) wn = omegaCeil;
                 // ζ = 1 gives critical damping.
                 double c = 2.0 * zeta * wn;
@@ -191,24 +191,24 @@ namespace CalteNix.KDS
                  t.vx += axAcc * dt; t.vz += azAcc * dt;
                  t.sx += t.vx * dt;  t.sz += t.vz * dt;
 
-                // The COM offset may not exceed 0.8 of the diameter.
-                double cap2 = 0.8 * diameter;
+                // The COM offset may not exceed 0.8 of the radius.
+                double maxOffset = 0.8 * radius;
                 double dist = System.Math.Sqrt(t.sx * t.sx + t.sz * t.sz);
-                if (dist > cap2)
+                if (dist > maxOffset)
                 {
-                    double k = cap2 / dist;
+                    double k = maxOffset / dist;
                     t.sx *= k; t.sz *= k;
                     // Inelastic clamp: kill the outward velocity component too.
-                    double nx = t.sx / cap2, nz = t.sz / cap2;
+                    double nx = t.sx / maxOffset, nz = t.sz / maxOffset;
                     double vNorm = t.vx * nx + t.vz * nz;
                     // Only outward motion is removed; velocity back toward the centre is kept.
                     if (vNorm > 0) { t.vx -= vNorm * nx; t.vz -= vNorm * nz; }
-                    dist = cap2;
+                    dist = maxOffset;
                 }
 
                 ActiveTanks++;
                 TotalSloshMass += mEff;
-                MaxOffsetRatio = System.Math.Max(MaxOffsetRatio, dist / diameter);
+                MaxOffsetRatio = System.Math.Max(MaxOffsetRatio, dist / radius);
 
                 // The tank receives the reaction of the slosh mass's acceleration, hence the
                 // negated sign.
