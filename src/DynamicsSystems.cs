@@ -184,12 +184,12 @@ namespace CalteNix.KDS
                 double c = 2.0 * zeta * wn;
 
                 // ---- damped oscillator in the tank's local frame -------
-                 double axAcc = -wn * wn * t.sx - c * t.vx - effL.x;
-                 double azAcc = -wn * wn * t.sz - c * t.vz - effL.z;
-                 // Velocity is updated first and position then uses the new velocity, which is
-                 // what the ω·dt ceiling is sized for.
-                 t.vx += axAcc * dt; t.vz += azAcc * dt;
-                 t.sx += t.vx * dt;  t.sz += t.vz * dt;
+                double axAcc = -wn * wn * t.sx - c * t.vx - effL.x;
+                double azAcc = -wn * wn * t.sz - c * t.vz - effL.z;
+                // Velocity is updated first and position then uses the new velocity, which is
+                // what the ω·dt ceiling is sized for.
+                t.vx += axAcc * dt; t.vz += azAcc * dt;
+                t.sx += t.vx * dt;  t.sz += t.vz * dt;
 
                 // The COM offset may not exceed 0.8 of the radius.
                 double maxOffset = 0.8 * radius;
@@ -391,8 +391,8 @@ namespace CalteNix.KDS
                 Vector3d target = meanWind + turb;              // ambient-wind frame
                 // Airflow relative to the part is its velocity minus the wind.
                 Vector3d fTarget = Drag(vesselVel - target, hull, rho);
-                                 // Subtracting the still-air drag leaves only
-                                 // the wind contribution.
+                // Subtracting the still-air drag leaves only
+                // the wind contribution.
                 Vector3d f = fTarget - Drag(vesselVel, hull, rho);
 
                 f *= forceScale;
