@@ -247,7 +247,7 @@ namespace CalteNix.KDS
         const double AreaFactor = 0.45;
         const double MaxAccelG = 30.0;
 
-        readonly float[] s = new float[12];
+        readonly float[] phases = new float[12];
         Guid seedVessel;
         double simTime;
 
@@ -257,7 +257,7 @@ namespace CalteNix.KDS
             seedVessel = v.id;
             var rng = new System.Random(v.id.GetHashCode());
             // The same vessel ID always gives the same phases, each in 100–600.
-            for (int i = 0; i < s.Length; i++) s[i] = 100f + (float)(rng.NextDouble() * 500.0);
+            for (int i = 0; i < phases.Length; i++) phases[i] = 100f + (float)(rng.NextDouble() * 500.0);
         }
 
         // ---- telemetry (read by UI) ------------------------------------
@@ -343,18 +343,18 @@ namespace CalteNix.KDS
             double profile = 0.25 + 0.75 * jet + 1.2 * tropo;
 
             // Scales the mean speed by roughly 0.6–1.4.
-            double gustN = 1.0 + 0.40 * (Perlin(t * 0.05f + s[0], (float)(alt * 0.0004) + s[1]) * 2f - 1f);
+            double gustN = 1.0 + 0.40 * (Perlin(t * 0.05f + phases[0], (float)(alt * 0.0004) + phases[1]) * 2f - 1f);
             double speed = baseSpeed * profile * gustN;
 
-            double heading = headingDeg + MaxAccelG * jet
-                           + 40.0 * (Perlin(t * 0.03f + s[2], s[3]) - 0.5);
+            double heading = headingDeg + 30.0 * jet
+                           + 40.0 * (Perlin(t * 0.03f + phases[2], phases[3]) - 0.5);
             double h = heading * Math.PI / 180.0;
             Vector3d meanDir = east0 * Math.Cos(h) + dirN * Math.Sin(h);
             Vector3d lateral = Vector3d.Cross(r, meanDir).normalized;
             Vector3d meanWind = meanDir * speed;
 
             // Zero below noise 0.62, full at 0.90, then smoothstepped.
-            double intermit = Mathf.Clamp01((Perlin(t * 0.12f + s[4], s[5]) - 0.62f) / 0.28f);
+            double intermit = Mathf.Clamp01((Perlin(t * 0.12f + phases[4], phases[5]) - 0.62f) / 0.28f);
             intermit = intermit * intermit * (3.0 - 2.0 * intermit);
             // With speed 10 and turbScale 1 this is 2.0 m/s calm and 8.0 m/s at full
             // intermittency.
@@ -380,9 +380,9 @@ namespace CalteNix.KDS
 
                 Vector3 rl = hull.center - comF;
                 float ot = t * 0.9f;
-                float nx = (Perlin(ot + rl.x * 0.15f + s[6], rl.y * 0.15f + s[7]) * 2f - 1f) * 1.6f;
-                float ny = (Perlin(ot + rl.y * 0.15f + s[8], rl.z * 0.15f + s[9]) * 2f - 1f) * 1.6f;
-                float nz = (Perlin(ot + rl.z * 0.15f + s[10], rl.x * 0.15f + s[11]) * 2f - 1f) * 1.6f;
+                float nx = (Perlin(ot + rl.x * 0.15f + phases[6], rl.y * 0.15f + phases[7]) * 2f - 1f) * 1.6f;
+                float ny = (Perlin(ot + rl.y * 0.15f + phases[8], rl.z * 0.15f + phases[9]) * 2f - 1f) * 1.6f;
+                float nz = (Perlin(ot + rl.z * 0.15f + phases[10], rl.x * 0.15f + phases[11]) * 2f - 1f) * 1.6f;
                 // Each axis spans ±1.6·turbAmp; the vertical part is halved.
                 Vector3d turb = meanDir * (nx * turbAmp)
                               + lateral * (ny * turbAmp)
