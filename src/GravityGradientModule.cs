@@ -109,8 +109,8 @@ namespace CalteNix.KDS
                 Vector3d arm = coms[i] - vCom;
                 Vector3d linear = Vector3d.Cross(dOmega, arm) * rb.mass;
                 rb.AddForce(VecUtil.F(linear), UnityEngine.ForceMode.Force);
-                Vector3d I = inertias[i].Mul(dOmega);
-                rb.AddTorque(VecUtil.F(I), UnityEngine.ForceMode.Force);
+                Vector3d torque = inertias[i].Mul(dOmega);
+                rb.AddTorque(VecUtil.F(torque), UnityEngine.ForceMode.Force);
             }
 
             TorqueKNm = T.magnitude;
