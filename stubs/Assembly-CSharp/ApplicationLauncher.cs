@@ -23,7 +23,7 @@ namespace KSP.UI.Screens
         {
             var button = new ApplicationLauncherButton
             {
-                onTrue = onTrue, onFalse = onFalse, scenes = visibleInScenes, texture = texture
+                onTrue = onTrue, onFalse = onFalse, texture = texture
             };
             Buttons.Add(button);
             return button;
@@ -35,7 +35,6 @@ namespace KSP.UI.Screens
     public class ApplicationLauncherButton
     {
         public Callback onTrue, onFalse;
-        public ApplicationLauncher.AppScenes scenes;
         public Texture2D texture;
         public bool isOn;
 

@@ -16,9 +16,8 @@ public class KSPAddon : Attribute
     public enum Startup { Flight }
 
     public readonly Startup startup;
-    public readonly bool once;
 
-    public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
+    public KSPAddon(Startup startup, bool once) { this.startup = startup; }
 }
 
 public class Vessel

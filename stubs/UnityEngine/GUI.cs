@@ -39,13 +39,12 @@ namespace UnityEngine
 
         internal static bool TakeClick(string label) => clicks.Remove(label.Trim());
 
-        internal static bool TakeSlide(string rowLabel, ref float value)
+        internal static void TakeSlide(string rowLabel, ref float value)
         {
             int i = slides.FindIndex(s => rowLabel != null && s.Key == rowLabel.Trim());
-            if (i < 0) return false;
+            if (i < 0) return;
             value = slides[i].Value;
             slides.RemoveAt(i);
-            return true;
         }
 
         /// <summary>Input that no control of this frame used is dropped.</summary>
